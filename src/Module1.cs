@@ -6,14 +6,18 @@ using RalleTra.Core.DataModels;
 
 internal unsafe partial class Module1
 {
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
-    internal static extern float* GetMatFloat(cv.Mat* mat, int row, int col);
+    internal static float* GetMatFloat(cv.Mat* mat, int row, int col)
+    {
+        return (float*)(mat->data + row * mat->step + col * sizeof(float));
+    }
 
-    [MethodImpl(MethodImplOptions.Unmanaged | MethodImplOptions.PreserveSig)]
     [SuppressUnmanagedCodeSecurity]
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static extern bool IsVideoWriterFinished(Gazelle.Core.VideoWriter* writer);
+    internal static bool IsVideoWriterFinished(Gazelle.Core.VideoWriter* writer)
+    {
+        return writer->IsFinished;
+    }
 
     internal static int GetPlayerField52(MediaPlayer* player)
     {
@@ -295,9 +299,9 @@ internal unsafe partial class Module1
         return (std.wstring*)((byte*)model + 136);
     }
 
-    internal static std.FileList* GetModelFilesField(MainDataModel* model)
+    internal static std.FileVector* GetModelFilesField(MainDataModel* model)
     {
-        return (std.FileList*)((byte*)model + 160);
+        return (std.FileVector*)((byte*)model + 160);
     }
 
     /// <summary>

@@ -531,7 +531,7 @@ namespace RalleTra.Core.ViewModels
 				// The frame and files connections live at fixed byte offsets inside the native
 				// model. These offsets must match its layout.
 				Module1.ReleaseFrameConnection((std.FrameConnection*)((byte*)this.MainDataModel + 56));
-				Module1.ReleaseFilesConnection((std.FilesConnection*)((byte*)this.MainDataModel + 16));
+				Module1.ReleaseFilesConnection((std.ModelChangedCallback*)((byte*)this.MainDataModel + 16));
 			}
 			((object)this._finalizeCommand as IDisposable)?.Dispose();
 			this._finalizeCommand = null;
@@ -632,7 +632,7 @@ namespace RalleTra.Core.ViewModels
 			return ((MessageBoxServiceResponse)base.RaiseServiceRequested(val)).Result == MessageBoxResult.Yes;
 		}
 
-		private unsafe MainDataModel* MainDataModel
+		internal unsafe MainDataModel* MainDataModel
 		{
 			get
 			{

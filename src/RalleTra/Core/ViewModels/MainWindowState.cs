@@ -1,0 +1,9 @@
+namespace RalleTra.Core.ViewModels
+{
+	public enum MainWindowState
+	{
+		Main,
+		Recorder,
+		PersonalIdEditor
+	}
+}
