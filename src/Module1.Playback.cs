@@ -35,10 +35,11 @@ internal unsafe partial class Module1
             player->Length = reader.Duration;
             model->Player = player;
         }
+        // The length first, so that a slider's maximum is right before its values change.
+        RaiseModelPropertyChanged(model, "FileLength");
         SetPlayBeginPosition(model, 0L, false);
         SetPlayEndPosition(model, long.MaxValue, false);
         SetPlayPosition(model, 0L);
-        RaiseModelPropertyChanged(model, "FileLength");
         RaiseModelPropertyChanged(model, "IsPlaying");
     }
 
