@@ -54,13 +54,11 @@ namespace RalleTra.Core.ViewModels
 
 		private WriteableBitmap _frame;
 
-		private int _mainDataModelOnFileAddedIndex;
-
 		/// <summary>
-		/// Cached delegate so each async add queues the same action; the index it needs travels in
-		/// _mainDataModelOnFileAddedIndex.
+		/// Cached delegate so each async add queues the same action; the index and the file it
+		/// needs travel with each queued call.
 		/// </summary>
-		private Action _mainDataModelOnFileAddedAction;
+		private Action<int, std.FileHandle> _mainDataModelOnFileAddedAction;
 
 		private Action _mainDataModelOnFrameAction;
 
@@ -646,12 +644,12 @@ namespace RalleTra.Core.ViewModels
 			{
 			case DataModels.MainDataModel.CollectionChangedAction.Add:
 				// When async, the view model is built on the dispatcher thread, because AllFiles
-				// is bound to the UI. The handler reads the stored index when it runs, not when it
-				// is queued.
+				// is bound to the UI. The file is read when the add is announced, because later adds
+				// move the vector's elements before the handler runs.
 				if (async)
 				{
-					this._mainDataModelOnFileAddedIndex = newIndex;
-					this._dispatcher.InvokeAsync(this._mainDataModelOnFileAddedAction);
+					std.FileHandle handle = *(std.FileHandle*)(newIndex * 8 + *(int*)Module1.GetModelFilesField(this.MainDataModel));
+					this._dispatcher.BeginInvoke(this._mainDataModelOnFileAddedAction, newIndex, handle);
 				}
 				else
 				{
@@ -815,12 +813,9 @@ namespace RalleTra.Core.ViewModels
 			}
 		}
 
-		private unsafe void MainDataModelOnFileAdded()
+		private unsafe void MainDataModelOnFileAdded(int mainDataModelOnFileAddedIndex, std.FileHandle handle)
 		{
-			int mainDataModelOnFileAddedIndex = this._mainDataModelOnFileAddedIndex;
-			std.FileVector* files = Module1.GetModelFilesField(this.MainDataModel);
-			std.FileHandle* ptr = (std.FileHandle*)(mainDataModelOnFileAddedIndex * 8 + *(int*)files);
-			this.AllFiles.Insert(this._mainDataModelOnFileAddedIndex, new FileViewModel(ptr, this));
+			this.AllFiles.Insert(mainDataModelOnFileAddedIndex, new FileViewModel(&handle, this));
 		}
 
 		private void SelectPersonalIdCommandOnExecute()
