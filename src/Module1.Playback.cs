@@ -48,11 +48,11 @@ internal unsafe partial class Module1
     /// </summary>
     internal static void SetPlayBeginPosition(MainDataModel* model, long time, [MarshalAs(UnmanagedType.U1)] bool seek)
     {
-        model->PlayBegin = Math.Max(0L, Math.Min(time, GetModelTimeB(model)));
+        model->PlayBegin = Math.Max(0L, Math.Min(time, GetPlayEndPosition(model)));
         RaiseModelPropertyChanged(model, "PlayBeginPosition");
         if (seek)
         {
-            SetPlayPosition(model, GetModelTimeA(model));
+            SetPlayPosition(model, GetPlayBeginPosition(model));
         }
     }
 
@@ -61,11 +61,11 @@ internal unsafe partial class Module1
     /// </summary>
     internal static void SetPlayEndPosition(MainDataModel* model, long time, [MarshalAs(UnmanagedType.U1)] bool seek)
     {
-        model->PlayEnd = Math.Max(GetModelTimeA(model), Math.Min(time, GetCurrentStartTime(model)));
+        model->PlayEnd = Math.Max(GetPlayBeginPosition(model), Math.Min(time, GetFileLength(model)));
         RaiseModelPropertyChanged(model, "PlayEndPosition");
         if (seek)
         {
-            SetPlayPosition(model, GetModelTimeB(model));
+            SetPlayPosition(model, GetPlayEndPosition(model));
         }
     }
 
@@ -77,7 +77,7 @@ internal unsafe partial class Module1
         MediaPlayer* player = *(MediaPlayer**)((byte*)model + 176);
         if (player != null)
         {
-            OnProcessSample(&player->Sink, Math.Max(0L, Math.Min(time, GetPlayerField72(player))));
+            OnProcessSample(&player->Sink, Math.Max(0L, Math.Min(time, GetPlayerLength(player))));
         }
         else
         {
@@ -95,7 +95,7 @@ internal unsafe partial class Module1
     {
         lock (NativeLock)
         {
-            if (IsPlayerFlag88(player))
+            if (IsPlayerPlaying(player))
             {
                 return;
             }
@@ -133,7 +133,7 @@ internal unsafe partial class Module1
         lock (NativeLock)
         {
             cv.Mat* frame = GetModelFrame(player->Model);
-            frame->create(GetPlayerField56(player), GetPlayerField52(player), 4);
+            frame->create(GetPlayerHeight(player), GetPlayerWidth(player), 4);
             ((MFSourceReader)HandleTarget(&player->Reader)).ReadSample(sampleTime, frame->data);
             player->Position = sampleTime;
             RaiseFrameChanged(player->Model);
@@ -154,17 +154,17 @@ internal unsafe partial class Module1
             Thread.Sleep(TimeSpan.FromTicks(player->FrameDuration));
             lock (NativeLock)
             {
-                if (!IsPlayerFlag88(player))
+                if (!IsPlayerPlaying(player))
                 {
                     return;
                 }
-                long time = GetPlayerField80(player) + player->FrameDuration;
-                if (time < GetModelTimeB(model) || IsModelDirtyFlag(model))
+                long time = GetPlayerPosition(player) + player->FrameDuration;
+                if (time < GetPlayEndPosition(model) || IsRepeatPlay(model))
                 {
-                    OnProcessSample(&player->Sink, time < GetModelTimeB(model) ? time : GetModelTimeA(model));
+                    OnProcessSample(&player->Sink, time < GetPlayEndPosition(model) ? time : GetPlayBeginPosition(model));
                     continue;
                 }
-                player->Position = GetModelTimeB(model);
+                player->Position = GetPlayEndPosition(model);
                 player->IsPlaying = 0;
                 RaiseModelPropertyChanged(model, "PlayPosition");
                 RaiseModelPropertyChanged(model, "IsPlaying");

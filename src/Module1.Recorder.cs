@@ -23,7 +23,7 @@ internal unsafe partial class Module1
 
     private static void CloseRecorder(MainDataModel.Recorder* recorder)
     {
-        if (IsRecordingFlag448(recorder))
+        if (IsRecording(recorder))
         {
             StopRecording(recorder, false);
         }
@@ -56,7 +56,7 @@ internal unsafe partial class Module1
                 frame->create(device.Height, device.Width, 4);
                 device.ReadSample(time, frame->data);
                 RaiseFrameChanged(recorder->Model);
-                if (IsRecordingFlag448(recorder))
+                if (IsRecording(recorder))
                 {
                     recorder->Writer.Write(frame);
                     recorder->FrameCount++;
@@ -81,7 +81,7 @@ internal unsafe partial class Module1
         time.wHour = (ushort)now.Hour;
         time.wMinute = (ushort)now.Minute;
         time.wSecond = (ushort)now.Second;
-        string path = FreeRecordingPath(GetModelPathField(recorder->Model)->ToString(), GetModelIndex(recorder->Model), &time, false);
+        string path = FreeRecordingPath(GetModelPathField(recorder->Model)->ToString(), GetPersonalId(recorder->Model), &time, false);
         lock (NativeLock)
         {
             recorder->Writer.Open(path, device.Width, device.Height, device.FrameDuration);

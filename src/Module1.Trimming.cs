@@ -18,8 +18,8 @@ internal unsafe partial class Module1
         string sourcePath = GetFilePathField(source)->ToString();
         _SYSTEMTIME time = *GetFileTimeField(source);
         string path = FreeRecordingPath(GetModelPathField(model)->ToString(), GetFilePersonalId(source), &time, false);
-        long begin = GetModelTimeA(model);
-        long end = GetModelTimeB(model);
+        long begin = GetPlayBeginPosition(model);
+        long end = GetPlayEndPosition(model);
         model->CancelTrimming = 0;
         SetTrimmingProgress(model, 0.0);
         Thread thread = new Thread(() => Trim(model, sourcePath, path, begin, end));

@@ -19,28 +19,28 @@ internal unsafe partial class Module1
         return writer->IsFinished;
     }
 
-    internal static int GetPlayerField52(MediaPlayer* player)
+    internal static int GetPlayerWidth(MediaPlayer* player)
     {
         return *(int*)((byte*)player + 52);
     }
 
-    internal static int GetPlayerField56(MediaPlayer* player)
+    internal static int GetPlayerHeight(MediaPlayer* player)
     {
         return *(int*)((byte*)player + 56);
     }
 
-    internal static long GetPlayerField72(MediaPlayer* player)
+    internal static long GetPlayerLength(MediaPlayer* player)
     {
         return *(long*)((byte*)player + 72);
     }
 
-    internal static long GetPlayerField80(MediaPlayer* player)
+    internal static long GetPlayerPosition(MediaPlayer* player)
     {
         return *(long*)((byte*)player + 80);
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool IsPlayerFlag88(MediaPlayer* player)
+    internal static bool IsPlayerPlaying(MediaPlayer* player)
     {
         return *((byte*)player + 88) != 0;
     }
@@ -183,7 +183,7 @@ internal unsafe partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool IsRecordingFlag448(MainDataModel.Recorder* recorder)
+    internal static bool IsRecording(MainDataModel.Recorder* recorder)
     {
         return *((byte*)recorder + 448) != 0;
     }
@@ -200,7 +200,7 @@ internal unsafe partial class Module1
         return *((byte*)recorder + 450) != 0;
     }
 
-    internal static double GetRecorderTimeA(MainDataModel.Recorder* recorder)
+    internal static double GetRecorderTime(MainDataModel.Recorder* recorder)
     {
         return *(double*)((byte*)recorder + 480);
     }
@@ -305,42 +305,42 @@ internal unsafe partial class Module1
     }
 
     /// <summary>
-    /// Returns 0 when no player is attached, so callers cannot tell "no player" apart from a start
-    /// time of 0.
+    /// Returns 0 when no player is attached, so callers cannot tell "no player" apart from a length
+    /// of 0.
     /// </summary>
-    internal static long GetCurrentStartTime(MainDataModel* model)
+    internal static long GetFileLength(MainDataModel* model)
     {
         MediaPlayer* player = *(MediaPlayer**)((byte*)model + 176);
-        return player != null ? GetPlayerField72(player) : 0L;
+        return player != null ? GetPlayerLength(player) : 0L;
     }
 
-    internal static long GetModelTimeA(MainDataModel* model)
+    internal static long GetPlayBeginPosition(MainDataModel* model)
     {
         return *(long*)((byte*)model + 184);
     }
 
-    internal static long GetModelTimeB(MainDataModel* model)
+    internal static long GetPlayEndPosition(MainDataModel* model)
     {
         return *(long*)((byte*)model + 192);
     }
 
     /// <summary>
-    /// Returns 0 when no player is attached, like the start time.
+    /// Returns 0 when no player is attached, like the length.
     /// </summary>
-    internal static long GetCurrentEndTime(MainDataModel* model)
+    internal static long GetPlayPosition(MainDataModel* model)
     {
         MediaPlayer* player = *(MediaPlayer**)((byte*)model + 176);
-        return player != null ? GetPlayerField80(player) : 0L;
+        return player != null ? GetPlayerPosition(player) : 0L;
     }
 
     /// <summary>
     /// False when no player is attached.
     /// </summary>
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool IsPlayerActive(MainDataModel* model)
+    internal static bool IsPlaying(MainDataModel* model)
     {
         MediaPlayer* player = *(MediaPlayer**)((byte*)model + 176);
-        return player != null && IsPlayerFlag88(player);
+        return player != null && IsPlayerPlaying(player);
     }
 
     /// <summary>
@@ -365,7 +365,7 @@ internal unsafe partial class Module1
     }
 
     [return: MarshalAs(UnmanagedType.U1)]
-    internal static bool IsModelDirtyFlag(MainDataModel* model)
+    internal static bool IsRepeatPlay(MainDataModel* model)
     {
         return *((byte*)model + 260) != 0;
     }
@@ -388,12 +388,12 @@ internal unsafe partial class Module1
         }
     }
 
-    internal static double GetModelScale(MainDataModel* model)
+    internal static double GetTrimmingProgress(MainDataModel* model)
     {
         return *(double*)((byte*)model + 304);
     }
 
-    internal static int GetModelIndex(MainDataModel* model)
+    internal static int GetPersonalId(MainDataModel* model)
     {
         return *(int*)((byte*)model + 312);
     }

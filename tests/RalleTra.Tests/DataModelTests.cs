@@ -44,7 +44,7 @@ namespace RalleTra.Tests
 				Module1.SetDataFolder(fixture.Model, fixture.Folder);
 				fixture.Take(fixture.FileEvents);
 				Module1.SetPersonalId(fixture.Model, 8);
-				Assert.Equal(8, Module1.GetModelIndex(fixture.Model));
+				Assert.Equal(8, Module1.GetPersonalId(fixture.Model));
 				Assert.Equal(new[] { "Reset -1 -1", "Add -1 0", "Add -1 1" }, fixture.Take(fixture.FileEvents));
 			}
 		}

@@ -31,7 +31,7 @@ namespace RalleTra.Tests
 			{
 				if (name == "PlayPosition")
 				{
-					this.Note(this.Positions, Module1.GetCurrentEndTime(this.Model));
+					this.Note(this.Positions, Module1.GetPlayPosition(this.Model));
 				}
 			};
 			Module1.ConnectSlot((byte*)this.Model + 16, handlers);

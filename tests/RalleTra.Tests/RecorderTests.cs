@@ -16,7 +16,7 @@ namespace RalleTra.Tests
 			Assert.True(Module1.IsRecorderActiveFlag(recorder));
 			Module1.SetRecorderPaused(recorder, false);
 			Module1.StartRecording(recorder);
-			Assert.True(Module1.IsRecordingFlag448(recorder));
+			Assert.True(Module1.IsRecording(recorder));
 			ModelFixture.WaitUntil(() => Module1.GetRecorderFrameCount(recorder) >= 3);
 			return recorder;
 		}
@@ -33,8 +33,8 @@ namespace RalleTra.Tests
 				Assert.Equal(new[] { "Add -1 0 async" }, fixture.Take(fixture.FileEvents));
 				Assert.Equal(5, Module1.GetFilePersonalId(fixture.File(0)));
 				Module1.SetSelectedFile(fixture.Model, fixture.File(0));
-				Assert.Equal(Module1.GetRecorderFrameCount(recorder) * 333333L, Module1.GetCurrentStartTime(fixture.Model));
-				Assert.Equal(320, Module1.GetPlayerField52(fixture.Model->Player));
+				Assert.Equal(Module1.GetRecorderFrameCount(recorder) * 333333L, Module1.GetFileLength(fixture.Model));
+				Assert.Equal(320, Module1.GetPlayerWidth(fixture.Model->Player));
 			}
 		}
 
@@ -45,7 +45,7 @@ namespace RalleTra.Tests
 			{
 				MainDataModel.Recorder* recorder = StartRecording(fixture);
 				Module1.StopRecording(recorder, false);
-				Assert.False(Module1.IsRecordingFlag448(recorder));
+				Assert.False(Module1.IsRecording(recorder));
 				Assert.Empty(fixture.Take(fixture.FileEvents));
 				Assert.Empty(Directory.GetFiles(fixture.Folder));
 			}

@@ -19,10 +19,10 @@ namespace RalleTra.Tests
 				Module1.StartTrimming(fixture.Model);
 				ModelFixture.WaitUntil(() => fixture.FileEvents.Count != 0);
 				Assert.Equal(new[] { "Add -1 1 async" }, fixture.Take(fixture.FileEvents));
-				Assert.Equal(1.0, Module1.GetModelScale(fixture.Model));
+				Assert.Equal(1.0, Module1.GetTrimmingProgress(fixture.Model));
 				Assert.Equal("3_20261213_100001.mp4", Module1.GetFileNameField(fixture.File(1))->ToString());
 				Module1.SetSelectedFile(fixture.Model, fixture.File(1));
-				Assert.Equal(300000L, Module1.GetCurrentStartTime(fixture.Model));
+				Assert.Equal(300000L, Module1.GetFileLength(fixture.Model));
 				Assert.Equal(1, fixture.FrameByte);
 				Module1.SetPlayPosition(fixture.Model, 200000L);
 				Assert.Equal(3, fixture.FrameByte);
@@ -42,7 +42,7 @@ namespace RalleTra.Tests
 				Module1.CancelTrimming(fixture.Model);
 				Assert.Empty(fixture.Take(fixture.FileEvents));
 				Assert.Single(Directory.GetFiles(fixture.Folder));
-				Assert.Equal(0.0, Module1.GetModelScale(fixture.Model));
+				Assert.Equal(0.0, Module1.GetTrimmingProgress(fixture.Model));
 			}
 		}
 	}

@@ -269,7 +269,7 @@ namespace RalleTra.Core.ViewModels
 		{
 			get
 			{
-				return Module1.GetModelIndex(this.MainDataModel);
+				return Module1.GetPersonalId(this.MainDataModel);
 			}
 			set
 			{
@@ -358,7 +358,7 @@ namespace RalleTra.Core.ViewModels
 			{
 				// Native values are 10000 times the exposed int. A native 25,009,999 reads as
 				// 2500, because the division truncates.
-				return (int)(Module1.GetCurrentStartTime(this.MainDataModel) / 10000L);
+				return (int)(Module1.GetFileLength(this.MainDataModel) / 10000L);
 			}
 		}
 
@@ -366,7 +366,7 @@ namespace RalleTra.Core.ViewModels
 		{
 			get
 			{
-				return (int)(Module1.GetModelTimeA(this.MainDataModel) / 10000L);
+				return (int)(Module1.GetPlayBeginPosition(this.MainDataModel) / 10000L);
 			}
 			set
 			{
@@ -380,7 +380,7 @@ namespace RalleTra.Core.ViewModels
 		{
 			get
 			{
-				return (int)(Module1.GetModelTimeB(this.MainDataModel) / 10000L);
+				return (int)(Module1.GetPlayEndPosition(this.MainDataModel) / 10000L);
 			}
 			set
 			{
@@ -392,7 +392,7 @@ namespace RalleTra.Core.ViewModels
 		{
 			get
 			{
-				return (int)(Module1.GetCurrentEndTime(this.MainDataModel) / 10000L);
+				return (int)(Module1.GetPlayPosition(this.MainDataModel) / 10000L);
 			}
 			set
 			{
@@ -405,7 +405,7 @@ namespace RalleTra.Core.ViewModels
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
-				return Module1.IsPlayerActive(this.MainDataModel);
+				return Module1.IsPlaying(this.MainDataModel);
 			}
 		}
 
@@ -414,7 +414,7 @@ namespace RalleTra.Core.ViewModels
 			[return: MarshalAs(UnmanagedType.U1)]
 			get
 			{
-				return Module1.IsModelDirtyFlag(this.MainDataModel);
+				return Module1.IsRepeatPlay(this.MainDataModel);
 			}
 			[param: MarshalAs(UnmanagedType.U1)]
 			set
@@ -427,7 +427,7 @@ namespace RalleTra.Core.ViewModels
 		{
 			get
 			{
-				return Module1.GetModelScale(this.MainDataModel);
+				return Module1.GetTrimmingProgress(this.MainDataModel);
 			}
 		}
 

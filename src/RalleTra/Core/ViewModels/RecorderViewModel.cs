@@ -42,7 +42,7 @@ namespace RalleTra.Core.ViewModels
 		public unsafe bool IsRecording
 		{
 			[return: MarshalAs(UnmanagedType.U1)]
-			get { return Module1.IsRecordingFlag448(this._recorder); }
+			get { return Module1.IsRecording(this._recorder); }
 		}
 
 		/// <summary>
@@ -50,7 +50,7 @@ namespace RalleTra.Core.ViewModels
 		/// </summary>
 		public unsafe double Time
 		{
-			get { return Module1.GetRecorderTimeA(this._recorder); }
+			get { return Module1.GetRecorderTime(this._recorder); }
 		}
 
 		public bool IsTimeStampVisible
