@@ -63,9 +63,9 @@ namespace RalleTra.Core.ViewModels
 
 		private unsafe void SelectDataFolderCommandOnExecute()
 		{
-			FolderBrowserServiceRequest val = new FolderBrowserServiceRequest();
-			val.SelectedPath = this.DataFolderPath;
-			string path = ((FolderBrowserServiceResponse)base.RaiseServiceRequested(val)).SelectedPath;
+			FolderBrowserServiceRequest request = new FolderBrowserServiceRequest();
+			request.SelectedPath = this.DataFolderPath;
+			string path = ((FolderBrowserServiceResponse)base.RaiseServiceRequested(request)).SelectedPath;
 			if (path != null)
 			{
 				this.SelectedFile = null;

@@ -107,8 +107,7 @@ namespace RalleTra.Core.ViewModels
 				{
 					// Privacy mode is on only while the editor is picking an id with no target
 					// file; editing the id of a given file leaves it off.
-					bool flag = this.State == MainWindowState.PersonalIdEditor && this.PersonalIdEditor.TargetFile == null;
-					this.IsInPrivacyMode = flag;
+					this.IsInPrivacyMode = this.State == MainWindowState.PersonalIdEditor && this.PersonalIdEditor.TargetFile == null;
 				}
 			}
 		}
@@ -146,47 +145,16 @@ namespace RalleTra.Core.ViewModels
 				if (base.SetProperty<FileViewModel>(ref this._selectedFile, value, "SelectedFile"))
 				{
 					// Playback is stopped before the native side switches files.
-					bool flag = this.StopPlayCommand.CanExecute(null);
-					if (flag)
+					if (this.StopPlayCommand.CanExecute(null))
 					{
 						this.StopPlayCommand.Execute(null);
 					}
 					// A file outside the reference or personal lists clears that list's selection,
 					// so no list shows a stale highlight.
-					bool flag2 = this.ReferenceFiles.Contains(this.SelectedFile);
-					FileViewModel selectedReferenceFile;
-					if (flag2)
-					{
-						selectedReferenceFile = this.SelectedFile;
-					}
-					else
-					{
-						selectedReferenceFile = null;
-					}
-					this.SelectedReferenceFile = selectedReferenceFile;
-					bool flag3 = this.PersonalFiles.Contains(this.SelectedFile);
-					FileViewModel selectedPersonalFile;
-					if (flag3)
-					{
-						selectedPersonalFile = this.SelectedFile;
-					}
-					else
-					{
-						selectedPersonalFile = null;
-					}
-					this.SelectedPersonalFile = selectedPersonalFile;
-					FileViewModel selectedFile = this.SelectedFile;
-					MainDataModel.File* ptr;
-					if (selectedFile != null)
-					{
-						ptr = selectedFile.File;
-					}
-					else
-					{
-						ptr = null;
-					}
+					this.SelectedReferenceFile = this.ReferenceFiles.Contains(this.SelectedFile) ? this.SelectedFile : null;
+					this.SelectedPersonalFile = this.PersonalFiles.Contains(this.SelectedFile) ? this.SelectedFile : null;
 					// A null selection passes a null pointer to the native model.
-					Module1.SetSelectedFile(this.MainDataModel, ptr);
+					Module1.SetSelectedFile(this.MainDataModel, this.SelectedFile != null ? this.SelectedFile.File : null);
 					// StartTrimCommand's CanExecute depends on SelectedFile, so bound controls
 					// must be told to requery.
 					this._startTrimCommand.RaiseCanExecuteChanged();
@@ -210,26 +178,14 @@ namespace RalleTra.Core.ViewModels
 			}
 			set
 			{
-				bool flag = base.SetProperty<FileViewModel>(ref this._selectedReferenceFile, value, "SelectedReferenceFile");
-				if (flag)
+				if (base.SetProperty<FileViewModel>(ref this._selectedReferenceFile, value, "SelectedReferenceFile"))
 				{
 					// Clearing the reference selection leaves SelectedFile as it is; only a
 					// non-null value is pushed to the other selections.
-					bool flag2 = this.SelectedReferenceFile != null;
-					if (flag2)
+					if (this.SelectedReferenceFile != null)
 					{
 						this.SelectedFile = this.SelectedReferenceFile;
-						bool flag3 = this.PersonalFiles.Contains(this.SelectedReferenceFile);
-						FileViewModel selectedPersonalFile;
-						if (flag3)
-						{
-							selectedPersonalFile = this.SelectedReferenceFile;
-						}
-						else
-						{
-							selectedPersonalFile = null;
-						}
-						this.SelectedPersonalFile = selectedPersonalFile;
+						this.SelectedPersonalFile = this.PersonalFiles.Contains(this.SelectedReferenceFile) ? this.SelectedReferenceFile : null;
 					}
 				}
 			}
@@ -293,26 +249,14 @@ namespace RalleTra.Core.ViewModels
 			}
 			set
 			{
-				bool flag = base.SetProperty<FileViewModel>(ref this._selectedPersonalFile, value, "SelectedPersonalFile");
-				if (flag)
+				if (base.SetProperty<FileViewModel>(ref this._selectedPersonalFile, value, "SelectedPersonalFile"))
 				{
 					// As with the reference list, only a non-null selection propagates, so a null
 					// never clears SelectedFile.
-					bool flag2 = this.SelectedPersonalFile != null;
-					if (flag2)
+					if (this.SelectedPersonalFile != null)
 					{
 						this.SelectedFile = this.SelectedPersonalFile;
-						bool flag3 = this.ReferenceFiles.Contains(this.SelectedPersonalFile);
-						FileViewModel selectedReferenceFile;
-						if (flag3)
-						{
-							selectedReferenceFile = this.SelectedPersonalFile;
-						}
-						else
-						{
-							selectedReferenceFile = null;
-						}
-						this.SelectedReferenceFile = selectedReferenceFile;
+						this.SelectedReferenceFile = this.ReferenceFiles.Contains(this.SelectedPersonalFile) ? this.SelectedPersonalFile : null;
 					}
 				}
 			}
@@ -531,63 +475,63 @@ namespace RalleTra.Core.ViewModels
 				Module1.ReleaseFrameConnection((std.FrameConnection*)((byte*)this.MainDataModel + 56));
 				Module1.ReleaseFilesConnection((std.ModelChangedCallback*)((byte*)this.MainDataModel + 16));
 			}
-			((object)this._finalizeCommand as IDisposable)?.Dispose();
+			(this._finalizeCommand as IDisposable)?.Dispose();
 			this._finalizeCommand = null;
-			((object)this._initializeCommand as IDisposable)?.Dispose();
+			(this._initializeCommand as IDisposable)?.Dispose();
 			this._initializeCommand = null;
-			((object)this._keyDownCommand as IDisposable)?.Dispose();
+			(this._keyDownCommand as IDisposable)?.Dispose();
 			this._keyDownCommand = null;
-			((object)this._cancelTrimCommand as IDisposable)?.Dispose();
+			(this._cancelTrimCommand as IDisposable)?.Dispose();
 			this._cancelTrimCommand = null;
-			((object)this._startTrimCommand as IDisposable)?.Dispose();
+			(this._startTrimCommand as IDisposable)?.Dispose();
 			this._startTrimCommand = null;
-			((object)this._stopPlayCommand as IDisposable)?.Dispose();
+			(this._stopPlayCommand as IDisposable)?.Dispose();
 			this._stopPlayCommand = null;
-			((object)this._startPlayCommand as IDisposable)?.Dispose();
+			(this._startPlayCommand as IDisposable)?.Dispose();
 			this._startPlayCommand = null;
-			((object)this._exitCommand as IDisposable)?.Dispose();
+			(this._exitCommand as IDisposable)?.Dispose();
 			this._exitCommand = null;
-			((object)this._recorderCommand as IDisposable)?.Dispose();
+			(this._recorderCommand as IDisposable)?.Dispose();
 			this._recorderCommand = null;
-			((object)this._selectPersonalIdCommand as IDisposable)?.Dispose();
+			(this._selectPersonalIdCommand as IDisposable)?.Dispose();
 			this._selectPersonalIdCommand = null;
-			((object)this._selectDataFolderCommand as IDisposable)?.Dispose();
+			(this._selectDataFolderCommand as IDisposable)?.Dispose();
 			this._selectDataFolderCommand = null;
 			this._mainDataModelOnFrameAction = null;
 			this._mainDataModelOnFileAddedAction = null;
-			((IDisposable)this._recorder)?.Dispose();
+			this._recorder?.Dispose();
 			this._recorder = null;
 			this._selectedPersonalFile = null;
-			((object)this._personalFiles as IDisposable)?.Dispose();
+			(this._personalFiles as IDisposable)?.Dispose();
 			this._personalFiles = null;
 			this._frame = null;
-			((IDisposable)this._personalIdEditor)?.Dispose();
+			this._personalIdEditor?.Dispose();
 			this._personalIdEditor = null;
 			// Each person is disposed and its slot nulled before the collection itself is dropped.
 			for (int i = 0; i < this._people.Count; i++)
 			{
-				((IDisposable)this._people[i])?.Dispose();
+				this._people[i]?.Dispose();
 				this._people[i] = null;
 			}
-			((object)this._people as IDisposable)?.Dispose();
+			(this._people as IDisposable)?.Dispose();
 			this._people = null;
 			this._selectedReferenceFile = null;
-			((object)this._referenceFiles as IDisposable)?.Dispose();
+			(this._referenceFiles as IDisposable)?.Dispose();
 			this._referenceFiles = null;
 			this._selectedFile = null;
 			// Entries are nulled while the AllFiles handler is already unhooked, so OnFileRemoved
 			// does not dispose a file a second time.
 			for (int i = 0; i < this._allFiles.Count; i++)
 			{
-				((IDisposable)this._allFiles[i])?.Dispose();
+				this._allFiles[i]?.Dispose();
 				this._allFiles[i] = null;
 			}
 			this._allFiles.Clear();
-			((object)this._allFiles as IDisposable)?.Dispose();
+			(this._allFiles as IDisposable)?.Dispose();
 			this._allFiles = null;
 			this._dataFolderPath = null;
 			this._dispatcher = null;
-			((object)this._dummyObject as IDisposable)?.Dispose();
+			(this._dummyObject as IDisposable)?.Dispose();
 			this._dummyObject = null;
 			// ReleaseUnmanaged runs last, after every managed wrapper that may point into the
 			// native model is gone.
@@ -621,13 +565,13 @@ namespace RalleTra.Core.ViewModels
 		[return: MarshalAs(UnmanagedType.U1)]
 		internal bool ShowMessageBox(string message, string caption)
 		{
-			MessageBoxServiceRequest val = new MessageBoxServiceRequest();
-			val.Message = message;
-			val.Caption = caption;
-			val.Button = MessageBoxButton.YesNo;
-			val.Icon = MessageBoxImage.Exclamation;
+			MessageBoxServiceRequest request = new MessageBoxServiceRequest();
+			request.Message = message;
+			request.Caption = caption;
+			request.Button = MessageBoxButton.YesNo;
+			request.Icon = MessageBoxImage.Exclamation;
 			// True only when the user answers Yes; No or closing the box gives false.
-			return ((MessageBoxServiceResponse)base.RaiseServiceRequested(val)).Result == MessageBoxResult.Yes;
+			return ((MessageBoxServiceResponse)base.RaiseServiceRequested(request)).Result == MessageBoxResult.Yes;
 		}
 
 		internal unsafe MainDataModel* MainDataModel
@@ -737,24 +681,24 @@ namespace RalleTra.Core.ViewModels
 			{
 				this.ReferenceFiles.Add(file);
 			}
-			PersonViewModel val = null;
+			PersonViewModel person = null;
 			for (int num = 0; num < this.People.Count; num++)
 			{
 				if (this.People[num].Id == file.PersonalId)
 				{
-					val = this.People[num];
+					person = this.People[num];
 					break;
 				}
 			}
-			if (val != null)
+			if (person != null)
 			{
-				val.AddFile(file);
+				person.AddFile(file);
 				return;
 			}
 			// A person group is created on the first file carrying that id.
-			val = new PersonViewModel(file.PersonalId);
-			val.AddFile(file);
-			this.People.Add(val);
+			person = new PersonViewModel(file.PersonalId);
+			person.AddFile(file);
+			this.People.Add(person);
 		}
 
 		private void OnFileRemoved(FileViewModel file)
@@ -767,48 +711,48 @@ namespace RalleTra.Core.ViewModels
 			{
 				this.ReferenceFiles.Remove(file);
 			}
-			PersonViewModel val = null;
+			PersonViewModel person = null;
 			for (int num = 0; num < this.People.Count; num++)
 			{
 				if (this.People[num].Id == file.PersonalId)
 				{
-					val = this.People[num];
+					person = this.People[num];
 					break;
 				}
 			}
-			if (val != null)
+			if (person != null)
 			{
-				val.RemoveFile(file);
+				person.RemoveFile(file);
 				// A group that loses its last file is removed and disposed.
-				if (val.IsEmpty)
+				if (person.IsEmpty)
 				{
-					this.People.Remove(val);
-					((IDisposable)val).Dispose();
+					this.People.Remove(person);
+					person.Dispose();
 				}
 			}
 			// AllFiles owns each file view model, so removing a file from it ends that file's
 			// life.
 			file.PropertyChanged -= this.FileOnPropertyChanged;
-			((IDisposable)file).Dispose();
+			file.Dispose();
 		}
 
 		private void FileOnPropertyChanged(object sender, PropertyChangedEventArgs e)
 		{
-			FileViewModel val = (FileViewModel)((sender is FileViewModel) ? sender : null);
-			if (val != null && e.PropertyName == "IsReference")
+			FileViewModel file = sender as FileViewModel;
+			if (file != null && e.PropertyName == "IsReference")
 			{
-				if (val.IsReference)
+				if (file.IsReference)
 				{
 					// The Contains checks keep ReferenceFiles free of duplicates if the same value
 					// is raised twice.
-					if (!this.ReferenceFiles.Contains(val))
+					if (!this.ReferenceFiles.Contains(file))
 					{
-						this.ReferenceFiles.Add(val);
+						this.ReferenceFiles.Add(file);
 					}
 				}
-				else if (this.ReferenceFiles.Contains(val))
+				else if (this.ReferenceFiles.Contains(file))
 				{
-					this.ReferenceFiles.Remove(val);
+					this.ReferenceFiles.Remove(file);
 				}
 			}
 		}
@@ -820,8 +764,7 @@ namespace RalleTra.Core.ViewModels
 
 		private void SelectPersonalIdCommandOnExecute()
 		{
-			bool flag = this.StopPlayCommand.CanExecute(null);
-			if (flag)
+			if (this.StopPlayCommand.CanExecute(null))
 			{
 				this.StopPlayCommand.Execute(null);
 			}
@@ -834,8 +777,7 @@ namespace RalleTra.Core.ViewModels
 
 		private void RecorderCommandOnExecute()
 		{
-			bool flag = this.StopPlayCommand.CanExecute(null);
-			if (flag)
+			if (this.StopPlayCommand.CanExecute(null))
 			{
 				this.StopPlayCommand.Execute(null);
 			}
@@ -850,9 +792,9 @@ namespace RalleTra.Core.ViewModels
 
 		private void ExitCommandOnExecute()
 		{
-			WindowManagementServiceRequest val = new WindowManagementServiceRequest();
-			val.Action = WindowManagementAction.Close;
-			_ = (WindowManagementServiceResponse)base.RaiseServiceRequested(val);
+			WindowManagementServiceRequest request = new WindowManagementServiceRequest();
+			request.Action = WindowManagementAction.Close;
+			base.RaiseServiceRequested(request);
 		}
 
 		private unsafe void StartPlayCommandOnExecute()
@@ -890,8 +832,7 @@ namespace RalleTra.Core.ViewModels
 		private void KeyDownCommandOnExecute(System.Windows.Input.KeyEventArgs e)
 		{
 			System.Windows.Input.Key key = e.Key;
-			MainWindowState main = this.State;
-			switch (main)
+			switch (this.State)
 			{
 			case MainWindowState.Main:
 				// Keys are ignored while a text box is being edited, so typing a space or Enter
@@ -951,8 +892,7 @@ namespace RalleTra.Core.ViewModels
 
 		private void FinalizeCommandOnExecute(CancelEventArgs e)
 		{
-			bool flag = this.Recorder.CancelCommand.CanExecute(null);
-			if (flag)
+			if (this.Recorder.CancelCommand.CanExecute(null))
 			{
 				this.Recorder.CancelCommand.Execute(null);
 				// If cancelling did not end the recording, the window stays open and nothing is
@@ -963,14 +903,12 @@ namespace RalleTra.Core.ViewModels
 					return;
 				}
 			}
-			bool flag2 = this.StopPlayCommand.CanExecute(null);
-			if (flag2)
+			if (this.StopPlayCommand.CanExecute(null))
 			{
 				this.StopPlayCommand.Execute(null);
 			}
 			// Trimming is cancelled before exit, so it does not continue after the window closes.
-			bool flag3 = this.CancelTrimCommand.CanExecute(null);
-			if (flag3)
+			if (this.CancelTrimCommand.CanExecute(null))
 			{
 				this.CancelTrimCommand.Execute(null);
 			}
